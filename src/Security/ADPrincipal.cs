@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 
 using Cobra.Common;
-using Cobra.Common.AdSearch;
+using APSecNew;
 using Cobra.Common.UserManagement;
 using log4net;
 

@@ -34,7 +34,8 @@ namespace Cobra.Security
 		APSecNew.IAPSecNew,
 		APSecNew.IGroupsConfigure,
 		APSecNew.IExtendedProperties,
-		APSecurityAdNew.IAdSecNewBridge // We need to make the ADSecNew class visible for the old(er) APSecurityAD.dll. We do that through APSecurityAd.IAdSecNewBridge
+		APSecurityAdNew.IAdSecNewBridge, // We need to make the ADSecNew class visible for the old(er) APSecurityAD.dll. We do that through APSecurityAd.IAdSecNewBridge
+		Cobra.UsersInfo.IUsersInfoBroker
 	{
 		#region SettingsStuff
 
@@ -1139,6 +1140,12 @@ namespace Cobra.Security
 			get{
 				throw new NotImplementedException();
 			}
+		}
+		#endregion
+
+		#region IUsersInfoBroker
+		public Cobra.UsersInfo.IUserInfoProvider GetInfoProvider(object context, object user) {
+			return new Cobra.UsersInfo.ADUserInfoProvider();
 		}
 		#endregion
 	}

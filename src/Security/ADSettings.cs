@@ -7,6 +7,7 @@ using System.Text;
 using System.Xml.Serialization;
 using Cobra.APSecAD.SettingsBridge;
 using Cobra.Common;
+using APSecNew;
 
 namespace Cobra.Security
 {

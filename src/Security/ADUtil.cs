@@ -4,6 +4,7 @@ using System.DirectoryServices;
 using System.Text;
 
 using ActiveDs;
+using APSecNew;
 
 namespace Cobra.Security 
 {

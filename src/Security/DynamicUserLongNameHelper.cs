@@ -11,6 +11,7 @@ using Cobra.UsersInfo;
 using APModuleManagerModuleLib;
 using Cobra.APUtil;
 using Cobra.Common.Settings.Interfaces;
+using APSecNew;
 
 namespace Cobra.Security
 {
