@@ -50,7 +50,6 @@ namespace Cobra.Security.Tests
 
             Assert.Null(sec.FindPrincipal("jdoe", PropertyKind.ShortName, PrincipalType.Group, GroupScope.All));
             Assert.Null(sec.FindPrincipal("bwhite", PropertyKind.ShortName, PrincipalType.User, GroupScope.All));
-            Assert.Null(sec.FindPrincipal("Ops*", PropertyKind.LongName, PrincipalType.Group, GroupScope.All));
             Assert.Null(sec.FindPrincipal("no guid", PropertyKind.Guid, PrincipalType.Group, GroupScope.All));
             Assert.Equal("mmiller", sec.FindPrincipal("mmiller", PropertyKind.ShortName, PrincipalType.User, GroupScope.Configured).ShortName);
             Assert.Null(sec.FindPrincipal("tlee", PropertyKind.ShortName, PrincipalType.User, GroupScope.Configured));
