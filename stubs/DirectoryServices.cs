@@ -69,7 +69,7 @@ namespace System.DirectoryServices
         public DirectoryEntry(string path)
         {
             _object = DirectoryServer.Find(path);
-            _path = (_object != null && _object.DN != "rootDSE") ? _object.Path : path;
+            _path = (_object != null) ? _object.Path : path;
         }//ctor
 
         /// <summary>

@@ -1143,10 +1143,11 @@ namespace Cobra.Security
 		}
 		#endregion
 
-		#region IUsersInfoBroker
-		public Cobra.UsersInfo.IUserInfoProvider GetInfoProvider(object context, object user) {
-			return new Cobra.UsersInfo.ADUserInfoProvider();
-		}
-		#endregion
+        #region IUsersInfoBroker
+        public Cobra.UsersInfo.IUserInfoProvider GetInfoProvider(object context, object user)
+        {
+            return new Cobra.UsersInfo.ADUserInfoProvider();
+        }//GetInfoProvider
+        #endregion
 	}
 }
