@@ -153,7 +153,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// The attributes of an entry or search result, by case-insensitive name.
     /// </summary>
-    public class PropertyCollection : IEnumerable
+    public class PropertyCollection
     {
         private readonly Dictionary<string, List<object>> _values = new Dictionary<string, List<object>>(StringComparer.OrdinalIgnoreCase);
 
@@ -182,11 +182,6 @@ namespace System.DirectoryServices
         {
             return _values.ContainsKey(propertyName);
         }//Contains
-
-        public IEnumerator GetEnumerator()
-        {
-            return _values.Values.GetEnumerator();
-        }//GetEnumerator
     }//PropertyCollection
 
     public class PropertyValueCollection : IEnumerable
