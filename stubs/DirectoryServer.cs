@@ -54,24 +54,22 @@ namespace System.DirectoryServices
                 string name = line.Substring(0, colon);
                 bool base64 = line.Length > colon + 1 && line[colon + 1] == ':';
                 string text = line.Substring(colon + (base64 ? 2 : 1)).Trim();
+                byte[] raw = base64 ? Convert.FromBase64String(text) : null;
+                if (base64)
+                    text = Encoding.UTF8.GetString(raw);
                 if (current == null)
                 {
                     if (!name.Equals("dn", StringComparison.OrdinalIgnoreCase))
                         throw new FormatException("LDIF entry must start with dn: " + line);
-                    current = new DirectoryObject(base64 ? Encoding.UTF8.GetString(Convert.FromBase64String(text)) : text);
+                    current = new DirectoryObject(text);
                     entries.Add(current);
-                    continue;
                 }
-                object value;
-                if (base64 && name.Equals("objectGUID", StringComparison.OrdinalIgnoreCase))
-                    value = Convert.FromBase64String(text);
-                else if (base64)
-                    value = Encoding.UTF8.GetString(Convert.FromBase64String(text));
+                else if (base64 && name.Equals("objectGUID", StringComparison.OrdinalIgnoreCase))
+                    current.Add(name, raw);
                 else if (IntAttributes.Contains(name))
-                    value = int.Parse(text);
+                    current.Add(name, int.Parse(text));
                 else
-                    value = text;
-                current.Add(name, value);
+                    current.Add(name, text);
             }
 
             Dictionary<string, DirectoryObject> byKey = new Dictionary<string, DirectoryObject>();
