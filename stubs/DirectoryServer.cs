@@ -270,15 +270,15 @@ namespace System.DirectoryServices
             string attribute = left[0];
             string rule = left.Length > 1 ? left[1] : null;
             byte[] value = Unescape(_filter.Substring(eq + 1, end - eq - 1));
+            string text = Encoding.UTF8.GetString(value);
             _pos = end;
             if (rule != null && rule != RuleBitAnd && rule != RuleBitOr)
                 throw new ArgumentException("Unsupported matching rule: " + rule);
-            return e => e.Values(attribute).Any(v => Matches(v, rule, value));
+            return e => e.Values(attribute).Any(v => Matches(v, rule, value, text));
         }//ParseItem
 
-        private static bool Matches(object attributeValue, string rule, byte[] filterValue)
+        private static bool Matches(object attributeValue, string rule, byte[] filterValue, string text)
         {
-            string text = Encoding.UTF8.GetString(filterValue);
             if (rule != null)
             {
                 long bits = long.Parse(text);
