@@ -231,8 +231,7 @@ namespace Cobra.Security
             string adNode = sbnSecurity.GetString("ADNode");
             if (!string.IsNullOrEmpty(adNode))
             {
-                // This opens "AD/" + node, whereas the other methods use "AD:" + node.
-                SettingsBridgeNode sbnADKonfig = sbnSecurity.OpenBridgeNode("AD/" + adNode, false, false);
+                SettingsBridgeNode sbnADKonfig = sbnSecurity.OpenBridgeNode("AD:" + adNode, false, false);
                 isConfigured = sbnADKonfig != null;
             }
             return isConfigured;

@@ -40,7 +40,7 @@ namespace Cobra.Security.Tests
 
             bridge.SetAdDisabled(true);
             Assert.True(bridge.GetAdDisabled());
-            Assert.False(bridge.GetAdConfigured()); // it looks below "AD/Main"
+            Assert.True(bridge.GetAdConfigured());
         }
 
         [Fact]
@@ -54,7 +54,6 @@ namespace Cobra.Security.Tests
             Assert.Equal(1, security.OpenBridgeNode("AD:Default", false, false).GetInt32("Version"));
             Assert.Empty(security.OpenBridgeNode("AD:Default", false, false).BrowseBridgeSubNodes("Groups"));
 
-            security.OpenBridgeNode("AD/Default", true, true);
             Assert.True(bridge.GetAdConfigured());
         }
 
