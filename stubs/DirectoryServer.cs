@@ -75,7 +75,7 @@ namespace System.DirectoryServices
             Dictionary<string, DirectoryObject> byKey = new Dictionary<string, DirectoryObject>();
             foreach (DirectoryObject entry in entries)
             {
-                byKey[Key(entry.DN)] = entry;
+                byKey[entry.Key] = entry;
                 if (!entry.Attributes.ContainsKey("objectGUID"))
                     entry.Add("objectGUID", Guid.NewGuid().ToByteArray());
             }
@@ -144,8 +144,7 @@ namespace System.DirectoryServices
         internal static IEnumerable<DirectoryObject> Search(DirectoryObject searchBase, SearchScope scope, string filter)
         {
             Func<DirectoryObject, bool> match = new FilterParser(filter).Parse();
-            string baseKey = Key(searchBase.DN);
-            return _entries.Where(e => InScope(Key(e.DN), baseKey, scope) && match(e));
+            return _entries.Where(e => InScope(e.Key, searchBase.Key, scope) && match(e));
         }//Search
 
         private static bool InScope(string key, string baseKey, SearchScope scope)
@@ -160,7 +159,7 @@ namespace System.DirectoryServices
         /// <summary>
         /// DNs compare case-insensitively and without blanks around ',' and '='.
         /// </summary>
-        private static string Key(string dn)
+        internal static string Key(string dn)
         {
             return Regex.Replace(dn.Trim(), @"\s*([,=])\s*", "$1").ToLowerInvariant();
         }//Key
@@ -177,10 +176,16 @@ namespace System.DirectoryServices
         public DirectoryObject(string dn)
         {
             DN = dn;
+            Key = DirectoryServer.Key(dn);
             Attributes = new Dictionary<string, List<object>>(StringComparer.OrdinalIgnoreCase);
         }//ctor
 
         public string DN { get; private set; }
+
+        /// <summary>
+        /// The DN as entries are looked up and compared by scope.
+        /// </summary>
+        public string Key { get; private set; }
 
         public Dictionary<string, List<object>> Attributes { get; private set; }
 
