@@ -10,28 +10,24 @@ namespace Cobra.UsersInfo
     /// </summary>
     internal static class AttribCache
     {
-        private static IUserInfoAttrib[] _attribs;
+        private static readonly IUserInfoAttrib[] _attribs = new IUserInfoAttrib[]
+        {
+            new UserInfoAttrib("sn", CommonAttribute.LastName),
+            new UserInfoAttrib("givenName", CommonAttribute.FirstName),
+            new UserInfoAttrib("mail", CommonAttribute.EMail),
+            new UserInfoAttrib("telephoneNumber", CommonAttribute.PhoneNumber),
+            new UserInfoAttrib("streetAddress", CommonAttribute.Street),
+            new UserInfoAttrib("postOfficeBox", CommonAttribute.PostOfficeBox),
+            new UserInfoAttrib("postalCode", CommonAttribute.PostalCode),
+            new UserInfoAttrib("l", CommonAttribute.City),
+            new UserInfoAttrib("co", CommonAttribute.Country),
+            new UserInfoAttrib("homePhone", CommonAttribute.HomePhone),
+            new UserInfoAttrib("mobile", CommonAttribute.MobilePhone),
+            new UserInfoAttrib("facsimileTelephoneNumber", CommonAttribute.Fax)
+        };
 
         public static IUserInfoAttrib[] GetAttribs(DirectoryEntry entry, string language)
         {
-            if (_attribs == null)
-            {
-                _attribs = new IUserInfoAttrib[]
-                {
-                    new UserInfoAttrib("sn", CommonAttribute.LastName),
-                    new UserInfoAttrib("givenName", CommonAttribute.FirstName),
-                    new UserInfoAttrib("mail", CommonAttribute.EMail),
-                    new UserInfoAttrib("telephoneNumber", CommonAttribute.PhoneNumber),
-                    new UserInfoAttrib("streetAddress", CommonAttribute.Street),
-                    new UserInfoAttrib("postOfficeBox", CommonAttribute.PostOfficeBox),
-                    new UserInfoAttrib("postalCode", CommonAttribute.PostalCode),
-                    new UserInfoAttrib("l", CommonAttribute.City),
-                    new UserInfoAttrib("co", CommonAttribute.Country),
-                    new UserInfoAttrib("homePhone", CommonAttribute.HomePhone),
-                    new UserInfoAttrib("mobile", CommonAttribute.MobilePhone),
-                    new UserInfoAttrib("facsimileTelephoneNumber", CommonAttribute.Fax)
-                };
-            }
             return _attribs;
         }//GetAttribs
 
