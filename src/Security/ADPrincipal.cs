@@ -451,7 +451,7 @@ namespace Cobra.Security
             if (group == null || group.Typ != PrincipalType.typeGroup)
                 throw new ArgumentOutOfRangeException(GROUP_IDENTIFIER, group,"must be a valid Group-Object");
 
-	        return ((IEnumerable)group.Members).Cast<IPrincipal>().Any(member => this == member);
+	        return ((IEnumerable)group.Members).Cast<IPrincipal>().Any(member => this.Equals(member));
         }//IsMemberOf
 
         /// <summary>

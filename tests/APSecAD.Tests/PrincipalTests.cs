@@ -87,6 +87,7 @@ namespace Cobra.Security.Tests
             Assert.Equal(new[] { "tlee" }, TestHost.ShortNames(TestHost.Group(sec, "Ops (EU) *").Members));
             Assert.Equal(new[] { "jdoe", "christopher.longname", TestHost.OsUser }, TestHost.ShortNames(sales.Members));
             Assert.True(jdoe.IsMemberOf(sales));
+            Assert.True(ADPrincipal.Create(sec, TestHost.Entry("Jane Doe").Path).IsMemberOf(sales));
             Assert.False(jdoe.IsMemberOf(TestHost.Group(sec, "Managers")));
         }
 
