@@ -249,7 +249,7 @@ namespace Cobra.Security
 		internal ArrayList _ConfGroups = new ArrayList();
 		private ArrayList _ConfUsers = new ArrayList();
 		internal ArrayList _ConfiguredBaseGroups = new ArrayList();		// enthält ADPrincipals
-		private ArrayList _ConfiguredBaseGroups_Save = new ArrayList();		// Saving state before changing it.
+		private ArrayList _ConfiguredBaseGroups_Save = null;		// Saving state before changing it; null outside an edit session.
 		#endregion
 		private Hashtable _MembersOrGroupsCache = new Hashtable(300);
 		#endregion // internal / private data
@@ -542,9 +542,8 @@ namespace Cobra.Security
 				return false;
 			}
 			// The snapshot for CancelChanges is taken only before the first change of an edit
-			// session. Commit and CancelChanges clear it again. If the configured list was empty
-			// at that first change, the snapshot stays empty and every later change retakes it.
-			if (_ConfiguredBaseGroups_Save.Count == 0) { // only the first Add()
+			// session. Commit and CancelChanges clear it again.
+			if (_ConfiguredBaseGroups_Save == null) { // only the first Add()
 				_ConfiguredBaseGroups_Save = (ArrayList)_ConfiguredBaseGroups.Clone();
 			}
 			_ConfiguredBaseGroups.Add(group);
@@ -559,7 +558,7 @@ namespace Cobra.Security
 			
 			// This is the same snapshot rule as in AddToConfiguredGroups, so a session that begins
 			// with a remove still cancels back to the pre-edit list.
-			if (_ConfiguredBaseGroups_Save.Count == 0) { // only the first remove					// nur beim ersten Remove
+			if (_ConfiguredBaseGroups_Save == null) { // only the first remove					// nur beim ersten Remove
 				_ConfiguredBaseGroups_Save = (ArrayList)_ConfiguredBaseGroups.Clone();
 			}
 			if (Log.IsDebugEnabled) Log.Debug("remove from _ConfiguredBaseGroups idx="+i+" ("+(group == null ? "null" : group.ShortName)+")");
@@ -571,7 +570,7 @@ namespace Cobra.Security
 		#region Commit/CancelChanges
 		void IGroupsConfigure.Commit() {
 			// changing the group data or count? remove all caches	
-			_ConfiguredBaseGroups_Save.Clear();
+			_ConfiguredBaseGroups_Save = null;
 			// This clearing also drops the cached "@@USERS@@" and "@@GROUPS@@" lists. Without it,
 			// Users and Groups would keep returning the lists from before the commit.
 			_MembersOrGroupsCache.Clear();
@@ -608,10 +607,10 @@ namespace Cobra.Security
 			}
 		}
 		void IGroupsConfigure.CancelChanges() {
-			// If CancelChanges runs without any prior Add or Remove, the snapshot is empty and the
-			// configured list becomes empty.
-			_ConfiguredBaseGroups = (ArrayList)_ConfiguredBaseGroups_Save.Clone();
-			_ConfiguredBaseGroups_Save.Clear();
+			// Without any prior Add or Remove there is no snapshot and the configured list stays.
+			if (_ConfiguredBaseGroups_Save != null)
+				_ConfiguredBaseGroups = (ArrayList)_ConfiguredBaseGroups_Save.Clone();
+			_ConfiguredBaseGroups_Save = null;
 		}
 		#endregion // Commit/Cancel
 

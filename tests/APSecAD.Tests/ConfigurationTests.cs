@@ -76,6 +76,15 @@ namespace Cobra.Security.Tests
             Assert.Equal(0, configure.ConfiguredBaseGroups.Count);
             configure.CancelChanges();
             Assert.Same(sales, configure.ConfiguredBaseGroups[0]);
+            configure.CancelChanges();
+            Assert.Same(sales, configure.ConfiguredBaseGroups[0]);
+
+            Assert.True(configure.RemoveFromConfiguredGroups(sales));
+            configure.Commit();
+            configure.AddToConfiguredGroups(sales);
+            configure.AddToConfiguredGroups(TestHost.Group(sec, "Managers"));
+            configure.CancelChanges();
+            Assert.Equal(0, configure.ConfiguredBaseGroups.Count);
         }
 
         [Fact]
