@@ -111,6 +111,8 @@ namespace Cobra.Security
             // is not used.
             GroupInfos[] prototype = new GroupInfos[1];
             this.ConfiguredBaseGroups = (GroupInfos[])(info.GetValue("ConfiguredGroups",prototype.GetType()));
+            this.DefaultUser = (GroupInfos)info.GetValue("DefaultUser", typeof(GroupInfos));
+            this.DefaultGroup = (GroupInfos)info.GetValue("DefaultGroup", typeof(GroupInfos));
         }
 
         /// <summary>
@@ -479,6 +481,8 @@ namespace Cobra.Security
             info.AddValue("DefaultRoot", DefaultRoot);
             info.AddValue("FmtVersion", (int)CurrentVersion);
             info.AddValue("ConfiguredGroups", ConfiguredBaseGroups);
+            info.AddValue("DefaultUser", DefaultUser);
+            info.AddValue("DefaultGroup", DefaultGroup);
 
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using APSecNew;
 using APSecurityAdNew;
 using APSettingsManagerModuleLib;
@@ -122,6 +123,15 @@ namespace Cobra.Security.Tests
                 Assert.Equal("Managers", loaded.DefaultGroup.ShortName);
             }
             File.Delete(file);
+
+            BinaryFormatter formatter = new BinaryFormatter();
+            MemoryStream stream = new MemoryStream();
+            formatter.Serialize(stream, new ADSettings(sec));
+            stream.Position = 0;
+            ADSecNew fromBinary = new ADSecNew();
+            ((ADSettings)formatter.Deserialize(stream)).Configure(fromBinary);
+            Assert.Equal("mmiller", ((IGroupsConfigure)fromBinary).DefaultUser.ShortName);
+            Assert.Equal("Managers", ((IGroupsConfigure)fromBinary).DefaultGroup.ShortName);
         }
 
         [Fact]
