@@ -20,6 +20,11 @@ namespace System.DirectoryServices
         private const string PathPrefix = "LDAP://";
 
         /// <summary>
+        /// The most results the server returns in one page, and so to a search without paging.
+        /// </summary>
+        internal const int MaxPageSize = 1000;
+
+        /// <summary>
         /// Attributes that the directory returns as Int32.
         /// </summary>
         private static readonly HashSet<string> IntAttributes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)

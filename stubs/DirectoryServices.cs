@@ -249,6 +249,11 @@ namespace System.DirectoryServices
         /// </summary>
         public int SizeLimit { get; set; }
 
+        /// <summary>
+        /// Results per page of a paged search, which returns them all; 0 asks for one page.
+        /// </summary>
+        public int PageSize { get; set; }
+
         public StringCollection PropertiesToLoad { get; private set; }
 
         public SearchResultCollection FindAll()
@@ -264,6 +269,8 @@ namespace System.DirectoryServices
                     ? found.OrderBy(sortKey, StringComparer.OrdinalIgnoreCase)
                     : found.OrderByDescending(sortKey, StringComparer.OrdinalIgnoreCase);
             }
+            if (PageSize == 0)
+                found = found.Take(DirectoryServer.MaxPageSize);
             if (SizeLimit > 0)
                 found = found.Take(SizeLimit);
             List<string> load = PropertiesToLoad.Cast<string>().ToList();

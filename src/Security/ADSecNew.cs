@@ -300,6 +300,7 @@ namespace Cobra.Security
 			DirectorySearcher gfinder = new DirectorySearcher(de,filter,userGroupProps);
 			gfinder.SearchScope = SearchScope.Subtree;
 			gfinder.Sort = new SortOption("sAMAccountName", SortDirection.Ascending);
+			gfinder.PageSize = 1000;
 
 			return gfinder.FindAll();
 		}
@@ -314,9 +315,8 @@ namespace Cobra.Security
 
             DirectorySearcher s = new DirectorySearcher(de, filter, props);
             s.SearchScope = SearchScope.Subtree;
-            // Only the first 1000 matches are cached. A disabled account beyond that limit is not
-            // found by IsUserDisabled.
-            s.SizeLimit = 1000;
+            // The search is paged, so every match is cached, also beyond the server's page limit.
+            s.PageSize = 1000;
             SearchResultCollection coll = s.FindAll();
             try
             {
@@ -377,7 +377,7 @@ namespace Cobra.Security
 
 			DirectorySearcher gfinder = new DirectorySearcher(de,filter,groupProps);
 			gfinder.SearchScope = SearchScope.Subtree;
-			gfinder.SizeLimit = 1000; // Mache Searching-ResTables etwas größer (von 100 auf 1000)
+			gfinder.PageSize = 1000; // Mache Searching-ResTables etwas größer (von 100 auf 1000)
 					
 			string PrimaryGroupToken = groupProps[1];		// see above // von oben
 			SearchResultCollection groups = gfinder.FindAll();

@@ -1,6 +1,7 @@
 using System;
 using System.DirectoryServices;
 using System.IO;
+using System.Text;
 using ActiveDs;
 using APSecAD;
 using APSecNew;
@@ -100,6 +101,19 @@ namespace Cobra.Security.Tests
             DirectoryServer.Load(new StringReader(TestHost.Ldif() + TestHost.User("New Hire", "nhire", "sn: Hire\n", 512, 1105)));
             ((IGroupsConfigure)sec).Commit();
             Assert.DoesNotContain("nhire", TestHost.ShortNames(sec.Users));
+        }
+
+        [Fact]
+        public void Memberships_HoldPastTheServersPageLimit()
+        {
+            StringBuilder ldif = new StringBuilder();
+            for (int i = 0; i < 1000; i++)
+                ldif.Append(TestHost.Group("Team " + i, "Team" + i, -2147483646, 2000 + i)).Append(TestHost.User("Left " + i, "left" + i, "", 514));
+            ldif.Append(TestHost.Group("Crowd", "Crowd", -2147483646, 3000, "Left 999")).Append(TestHost.User("Last Hire", "lhire", "", 512, 3000));
+            ADSecNew sec = TestHost.Start(ldif.ToString());
+
+            Assert.Equal(1006, ((IGroupsConfigure)sec).GetGroups(GroupScope.All).Count);
+            Assert.Equal(new[] { "lhire" }, TestHost.ShortNames(TestHost.Group(sec, "Crowd").Members));
         }
 
         [Fact]
