@@ -310,7 +310,7 @@ namespace Cobra.Security
             SettingsBridgeNode subNode;
 
             subNode = baseNode.OpenBridgeNode("Groups",true,true );
-            foreach(GroupInfos p in ConfiguredBaseGroups)
+            foreach(GroupInfos p in ConfiguredBaseGroups ?? new GroupInfos[0])
             {
                 subNode.SetString(p.TheGuid.ToString(),p.TheLongName);
             }
@@ -368,7 +368,7 @@ namespace Cobra.Security
             isec= (IGroupsConfigure)sec;
             IPrincipal P;
 
-            foreach(GroupInfos Gi in ConfiguredBaseGroups)
+            foreach(GroupInfos Gi in ConfiguredBaseGroups ?? new GroupInfos[0])
             {
                 P= null;
                 // Lookup goes by GUID first. An empty GUID skips that step and goes straight to
