@@ -109,8 +109,8 @@ namespace Cobra.Security
             catch (Exception ex)
             {
                 CobraMain.Logger.Error("Error in GetLongName", ex);
-                // On any failure an empty string is returned, not currentLongName.
-                return "";
+                // On any failure the current long name is kept.
+                return result;
             }
         }
 
