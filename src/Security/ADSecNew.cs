@@ -858,9 +858,10 @@ namespace Cobra.Security
 						if (Log.IsInfoEnabled) Log.Info("successfully Configured from File"+fileName+" Data:"+obj.ToString());
 					}
 					catch(Exception ex) {
-						// A failed file read is only logged. The instance keeps whatever
+						// A failed file read is logged and rethrown. The instance keeps whatever
 						// configuration it had before.
 						Log.Error("ReadSettings failed", ex);
+						throw;
 					}
 					finally {
 						if(trdr != null)

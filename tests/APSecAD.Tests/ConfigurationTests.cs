@@ -161,7 +161,7 @@ namespace Cobra.Security.Tests
 
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "<Other />");
-            sec.ReadSettings(file);
+            Assert.Throws<InvalidOperationException>(() => sec.ReadSettings(file));
             File.Delete(file);
             Assert.Equal(new[] { "Sales" }, TestHost.ShortNames(sec.ConfiguredBaseGroups));
         }
