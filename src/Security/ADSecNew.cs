@@ -64,13 +64,16 @@ namespace Cobra.Security
                 _settingsBridgeRoot.UseOldSettings = false;
             }
             SettingsBridgeNode sbn = _settingsBridgeRoot.OpenBridgeNode("Security", false, true);
-            return sbn.GetBool("DisableAD");
+            bool disableAD = sbn.GetBool("DisableAD");
+            sbn.ReleaseInnerObject();
+            return disableAD;
         }
 
         public void SetAdDisabled(bool newVal)
         {
             SettingsBridgeNode sbn = _settingsBridgeRoot.OpenBridgeNode("Security", false, true);
             sbn.SetBool("DisableAD", newVal);
+            sbn.ReleaseInnerObject();
         }
 
         private void ConvertAdSettings()
@@ -233,7 +236,10 @@ namespace Cobra.Security
             {
                 SettingsBridgeNode sbnADKonfig = sbnSecurity.OpenBridgeNode("AD:" + adNode, false, false);
                 isConfigured = sbnADKonfig != null;
+                if (isConfigured)
+                    sbnADKonfig.ReleaseInnerObject();
             }
+            sbnSecurity.ReleaseInnerObject();
             return isConfigured;
         }
 
