@@ -60,11 +60,12 @@ namespace System.DirectoryServices
 
     #region DirectoryEntry
 
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private readonly DirectoryObject _object;
         private readonly string _path;
         private PropertyCollection _properties;
+        private bool _disposed;
 
         public DirectoryEntry(string path)
         {
@@ -125,10 +126,21 @@ namespace System.DirectoryServices
             _properties = new PropertyCollection(Entry, null);
         }//RefreshCache
 
+        /// <summary>
+        /// Releases the entry; only its path can be read afterwards.
+        /// </summary>
+        public void Dispose()
+        {
+            _disposed = true;
+            _properties = null;
+        }//Dispose
+
         private DirectoryObject Entry
         {
             get
             {
+                if (_disposed)
+                    throw new ObjectDisposedException(GetType().Name);
                 if (_object == null)
                     throw new COMException("There is no such object on the server: " + _path);
                 return _object;
@@ -220,10 +232,11 @@ namespace System.DirectoryServices
 
     #region Search
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry _searchRoot;
         private readonly string _filter;
+        private bool _disposed;
 
         public DirectorySearcher(DirectoryEntry searchRoot, string filter, string[] propertiesToLoad)
             : this(searchRoot, filter, propertiesToLoad, SearchScope.Subtree)
@@ -258,6 +271,8 @@ namespace System.DirectoryServices
 
         public SearchResultCollection FindAll()
         {
+            if (_disposed)
+                throw new ObjectDisposedException(GetType().Name);
             DirectoryObject searchBase = DirectoryServer.Find(_searchRoot.Path);
             if (searchBase == null)
                 throw new COMException("There is no such object on the server: " + _searchRoot.Path);
@@ -287,6 +302,11 @@ namespace System.DirectoryServices
                 return all.Count > 0 ? all[0] : null;
             }
         }//FindOne
+
+        public void Dispose()
+        {
+            _disposed = true;
+        }//Dispose
     }//DirectorySearcher
 
     public class SearchResult

@@ -251,7 +251,10 @@ namespace Cobra.Security
                 if (TheTyp == PrincipalType.typeUser)
                     return;
             }
-            SetValues(this.ADEntry);
+            using (DirectoryEntry entry = this.ADEntry)
+            {
+                SetValues(entry);
+            }
         }//LoadValues
 
 
@@ -339,7 +342,9 @@ namespace Cobra.Security
                         }
                         break;
                 }
+                oMember.Dispose();
             }//foreach (var dsMember in membersInterfaceArray)
+            localEntry.Dispose();
 
             // A user whose primary group is this group is not listed in the group's members, so a
             // second search by primaryGroupID is needed. For id 1105 the filter is "(&" + the user
@@ -362,9 +367,10 @@ namespace Cobra.Security
                             , primaryGroupID.ToString())
                             .ToString();
                     SearchResultCollection res = null;
+                    DirectorySearcher searcher = null;
                     try
                     {
-                        var searcher = new DirectorySearcher(findbase, filter, UserProps, SearchScope.Subtree);
+                        searcher = new DirectorySearcher(findbase, filter, UserProps, SearchScope.Subtree);
                         if (ADSecNew.Log.IsInfoEnabled) ADSecNew.Log.Info("primaryGroupID Search (Group:" + this.ShortName + "): " + filter);
                         res = searcher.FindAll();
                         if (res != null && res.Count != 0)
@@ -386,6 +392,8 @@ namespace Cobra.Security
                         // The result collection is disposed in finally, so it is released even
                         // when GetPrincipal throws.
                         if (res != null) res.Dispose();
+                        if (searcher != null) searcher.Dispose();
+                        findbase.Dispose();
                     }
                 }
             }//primaryGroupID

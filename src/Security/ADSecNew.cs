@@ -349,6 +349,8 @@ namespace Cobra.Security
             finally
             {
                 coll.Dispose(); // dispose SearchResults - the Result/Collection must be disposed!
+                s.Dispose();
+                de.Dispose();
             }
         }
 
@@ -440,6 +442,8 @@ namespace Cobra.Security
             finally
             {
                 groups.Dispose(); // Dispose the Search-Result
+                gfinder.Dispose();
+                de.Dispose();
             }
 			// The disabled-user cache is refilled together with the token cache, so both always
 			// refer to the same DefaultRoot.
@@ -745,11 +749,14 @@ namespace Cobra.Security
 					).ToString();
 					Log.Debug(searchfilter);
 
-	                DirectorySearcher ds = new DirectorySearcher(new DirectoryEntry(DefaultRoot),searchfilter, DefaultpropsToLoad);
+	                DirectoryEntry root = new DirectoryEntry(DefaultRoot);
+	                DirectorySearcher ds = new DirectorySearcher(root,searchfilter, DefaultpropsToLoad);
 	                ds.SearchScope = SearchScope.Subtree;
 	                // ObjectClass prop is used for Ded/Undef Display in ADMAn
 	                ds.PropertiesToLoad.Add("objectClass");
 					sr = ds.FindOne();
+					ds.Dispose();
+					root.Dispose();
 					if (sr == null && Log.IsWarnEnabled) Log.Warn("Search "+searchfilter+" has no Result"); // Ergebnis für whatname whatattribute nicht gefunden
 				}
 				#endregion // find the object inside the AD

@@ -182,6 +182,9 @@ namespace Cobra.Security
                 {
                     CobraMain.Logger.Error("Error in GetAdLongname", exc);
                 }
+                // An entry made here from a search result is released; the caller's own entry stays.
+                if (!ReferenceEquals(directoryEntry, user))
+                    directoryEntry.Dispose();
             }
             return report;
         }
