@@ -51,7 +51,6 @@ namespace Cobra.Security
         {
             dynamicUserLongNameSettingsExists = false;
             dynamicUserLongNameParsed = false;
-            string result = currentLongName;
             string parsedLongName = string.Empty;
             bool hasParsed = false;
             try
@@ -75,14 +74,14 @@ namespace Cobra.Security
                                 // Tokens that map to a directory attribute are looked up; any
                                 // other token is copied literally, so text between placeholders
                                 // acts as separators.
-                                string attributesAndCharacter = GetUserAttributeName(setting);
-                                if (!string.IsNullOrEmpty(attributesAndCharacter))
+                                string attributeName = GetUserAttributeName(setting);
+                                if (!string.IsNullOrEmpty(attributeName))
                                 {
                                     //read username
-                                    var test = userInfo[attributesAndCharacter];
-                                    if (test != null)
+                                    var attributeValue = userInfo[attributeName];
+                                    if (attributeValue != null)
                                     {
-                                        string readUserInfo = test.ToString();
+                                        string readUserInfo = attributeValue.ToString();
                                         if (!string.IsNullOrEmpty(readUserInfo))
                                         {
                                             // Empty or missing attribute values are skipped, so a
@@ -104,13 +103,13 @@ namespace Cobra.Security
                 if (hasParsed)
                     return parsedLongName;
                 else
-                    return result;
+                    return currentLongName;
             }
             catch (Exception ex)
             {
                 CobraMain.Logger.Error("Error in GetLongName", ex);
                 // On any failure the current long name is kept.
-                return result;
+                return currentLongName;
             }
         }
 
@@ -132,13 +131,13 @@ namespace Cobra.Security
                 // directoryEntry null and the method returns an empty string.
                 directoryEntry = (user as System.DirectoryServices.SearchResult)?.GetDirectoryEntry();
             }
-            String report = "";
+            String longName = "";
             dynamicUserLongNameSettingsExists = false;
             dynamicUserLongNameParsed = false;
             if (directoryEntry != null)
             {
                 //Standardname
-                report = directoryEntry.Properties["CN"][0].ToString();
+                longName = directoryEntry.Properties["CN"][0].ToString();
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(UserNameSettings))
@@ -153,15 +152,15 @@ namespace Cobra.Security
 
                             foreach (string setting in settingsParsed)
                             {
-                                string attributesAndCharacter = GetUserAttributeName(setting);
-                                if (!string.IsNullOrEmpty(attributesAndCharacter))
+                                string attributeName = GetUserAttributeName(setting);
+                                if (!string.IsNullOrEmpty(attributeName))
                                 {
                                     //read username
-                                    if (directoryEntry.Properties.Contains(attributesAndCharacter))
+                                    if (directoryEntry.Properties.Contains(attributeName))
                                     {
                                         // Only the first value of a multi-valued attribute is
                                         // used.
-                                        string readUserInfo = directoryEntry.Properties[attributesAndCharacter][0].ToString();
+                                        string readUserInfo = directoryEntry.Properties[attributeName][0].ToString();
                                         if (!string.IsNullOrEmpty(readUserInfo))
                                         {
                                             parsedLongName = parsedLongName + readUserInfo;
@@ -175,7 +174,7 @@ namespace Cobra.Security
                             dynamicUserLongNameParsed = true;
                         }
                         if (hasParsed)
-                            report = parsedLongName;
+                            longName = parsedLongName;
                     }
                 }
                 catch (Exception exc) // property not found
@@ -186,7 +185,7 @@ namespace Cobra.Security
                 if (!ReferenceEquals(directoryEntry, user))
                     directoryEntry.Dispose();
             }
-            return report;
+            return longName;
         }
         /// <summary>
         /// Überprüft, ob ein Setting für Benutzername vorhanden ist.
@@ -284,18 +283,16 @@ namespace Cobra.Security
         /// <returns></returns>
         private IEnumerable<string> ParseUserAttributeSettings(string settingsString)
         {
-            List<string> parsedSettings = new List<string>();
             // Splits on "{$" and "}", so a template like "{$LastName}, {$FirstName}" gives
             // LastName, ", ", FirstName. A "}" without "{$" also splits, and an unmatched "{$"
             // leaves the remainder as a token.
-            Regex myreg = new Regex(@"\{\$|\}");
+            Regex separators = new Regex(@"\{\$|\}");
 
-            string[] forbiddenNameStrings = myreg.Split(settingsString);
+            string[] tokens = separators.Split(settingsString);
 
-            List<string> splittedEquationStrings = forbiddenNameStrings.ToList<string>();
             // Empty pieces from adjacent delimiters are dropped, but whitespace-only pieces are
             // kept as literal text.
-            return splittedEquationStrings.Where(x => !string.IsNullOrEmpty(x)).ToList<string>();
+            return tokens.Where(x => !string.IsNullOrEmpty(x)).ToList<string>();
         }
 
     }
