@@ -158,7 +158,7 @@ namespace Cobra.Security
                         // The old "AD/" subtree is deleted before the "AD:<node>" entry is
                         // written.
                         sbnSecurity.DeleteNode("AD/");
-                        SettingsBridgeNode sbnADKonfig = sbnSecurity.OpenBridgeNode("AD:" + adNode, false, true); ;
+                        SettingsBridgeNode sbnADKonfig = sbnSecurity.OpenBridgeNode("AD:" + adNode, false, true);
                         if (sbnADKonfig != null)
                         {
                             sbnADKonfig.SetInt32("Version", SettingsVersion);
@@ -361,14 +361,11 @@ namespace Cobra.Security
         /// <returns></returns>
         internal bool IsUserDisabled(DirectoryEntry user)
         {
-            string distinguishedName = user.Path;
-            // Returns true when the entry's Path is in the disabled-user cache, so a true result
-            // means the user is disabled despite the local name. The match is an exact string
-            // compare of full LDAP paths, so a path built with a different server prefix or casing
-            // is not found. The cache is filled only by FillDisabledUserCache; if DefaultRoot was
-            // never read, the cache is null and this throws.
-            bool isntdisabled = _DisabledUser_distinguishedNameCache.Contains(distinguishedName);
-            return isntdisabled;
+            // Returns true when the entry's Path is in the disabled-user cache. The match is an
+            // exact string compare of full LDAP paths, so a path built with a different server
+            // prefix or casing is not found. The cache is filled only by FillDisabledUserCache; if
+            // DefaultRoot was never read, the cache is null and this throws.
+            return _DisabledUser_distinguishedNameCache.Contains(user.Path);
         }
 
         /// <summary>
@@ -458,8 +455,7 @@ namespace Cobra.Security
 			else
 				path = this.DefaultRoot;
 			
-			DirectoryEntry dirEntry = new DirectoryEntry(path);
-			return dirEntry;
+			return new DirectoryEntry(path);
 		}
 
         internal ADPrincipal GetPrincipal(SearchResult searchResult)
@@ -669,8 +665,8 @@ namespace Cobra.Security
                         {
                             string distinguishedName = searchResult.Properties["distinguishedName"][0].ToString();
                             string accountName = searchResult.Properties["sAMAccountName"][0].ToString();
-                            string objectType = searchResult.Properties["CN"][0].ToString();
-                            Log.Debug(new StringBuilder().AppendFormat("Group: {0} ({1}) {2}", accountName, objectType, distinguishedName).ToString());
+                            string commonName = searchResult.Properties["CN"][0].ToString();
+                            Log.Debug(new StringBuilder().AppendFormat("Group: {0} ({1}) {2}", accountName, commonName, distinguishedName).ToString());
                         }
 
                         ADPrincipal ap = _Principalcache[searchResult];
@@ -724,7 +720,7 @@ namespace Cobra.Security
 				try {
 					// Accepts either a Guid or any value whose ToString parses as a Guid. Anything
 					// else makes the whole lookup return null, not throw.
-					if (nameOrGuid.GetType() == nameOrGuidAsGuid.GetType())
+					if (nameOrGuid is Guid)
 						nameOrGuidAsGuid = (Guid)nameOrGuid;
 					else
 						nameOrGuidAsGuid = new Guid(nameOrGuid.ToString());
@@ -773,9 +769,7 @@ namespace Cobra.Security
 					if (whatType == PrincipalType.Group) list = _ConfGroups;
 					else list = _ConfUsers;
 					
-					IPrincipal ip = null;
-					PrincipalSearcher ps = new PrincipalSearcher(list,nameOrGuid.ToString(), whatattribute);
-					ip = ps.GetRes;
+					IPrincipal ip = new PrincipalSearcher(list,nameOrGuid.ToString(), whatattribute).GetRes;
 						
 					if (ip == null && Log.IsWarnEnabled) Log.Warn("Local Search "+nameOrGuid+" has no Result"); // Ergebnis für whatname whatattribute nicht gefunden
 					retVal = ip;
@@ -795,11 +789,11 @@ namespace Cobra.Security
 				#region remove searchresult not needed anymore
 				// SearchResult is not IDisposable, so this cast yields null and nothing is
 				// disposed here.
-				IDisposable list = sr as IDisposable;
-				if (list != null)
+				IDisposable disposable = sr as IDisposable;
+				if (disposable != null)
 				{
 					Log.Debug("Disposing SearchRes");
-					list.Dispose();
+					disposable.Dispose();
 				}
 				#endregion
 			}
@@ -980,7 +974,7 @@ namespace Cobra.Security
 					try {
 
 						// der 'domain\name'-string muss gestripped werden!
-						string ident_name = System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToString();
+						string ident_name = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
 						int pos = ident_name.IndexOf('\\');
 						if (pos > 0)
 							ident_name = ident_name.Substring(pos+1);
