@@ -231,7 +231,7 @@ namespace Cobra.Security
                 }
                 if (resultEntry != null)
                 {
-                    TheShortName = resultEntry.Properties["sAMAccountName"][0].ToString(); ;
+                    TheShortName = resultEntry.Properties["sAMAccountName"][0].ToString();
                     TheLongName = resultEntry.Properties["CN"][0].ToString();
                 }
             }
@@ -457,9 +457,9 @@ namespace Cobra.Security
                 throw new MemberAccessException("IsMemberOf is only allowed for User-Objects");
 
             if (group == null || group.Typ != PrincipalType.typeGroup)
-                throw new ArgumentOutOfRangeException(GROUP_IDENTIFIER, group,"must be a valid Group-Object");
+                throw new ArgumentOutOfRangeException("group", group,"must be a valid Group-Object");
 
-	        return ((IEnumerable)group.Members).Cast<IPrincipal>().Any(member => this.Equals(member));
+	        return group.Members.Cast<IPrincipal>().Any(member => this.Equals(member));
         }//IsMemberOf
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace Cobra.Security
 
                 // One cache keyed by path serves both Groups and Members. A user only ever stores
                 // groups under its path and a group only members, so the entries do not mix.
-                ADPrincipals P = (ADPrincipals)parent.MembersOrGroupsCache(this.TheDN);
+                ADPrincipals P = parent.MembersOrGroupsCache(this.TheDN);
                 if (P != null) return P;
 
                 // Only groups that also appear in parent._ConfGroups are returned.
@@ -515,7 +515,7 @@ namespace Cobra.Security
                 if (this.TheTyp != PrincipalType.typeGroup)
                     throw new MemberAccessException("Members is only allowed for group Objects");
 
-                ADPrincipals list = (ADPrincipals)parent.MembersOrGroupsCache(this.TheDN);
+                ADPrincipals list = parent.MembersOrGroupsCache(this.TheDN);
                 if (list != null)
                     return list;
                 list = new ADPrincipals(GetMembers(true));
@@ -703,7 +703,6 @@ namespace Cobra.Security
 
         public IPrincipal Find(string nameOrGuid, PropertyKind whatProperty)
         {
-            IPrincipal P = null;
             Guid gd = Guid.Empty;
             // A malformed GUID returns null instead of throwing. A name or GUID that is not found
             // logs and throws a WarningException.
@@ -718,7 +717,7 @@ namespace Cobra.Security
                     return null;
                 }
             }
-            P = new PrincipalSearcher(this, nameOrGuid, whatProperty).GetRes;
+            IPrincipal P = new PrincipalSearcher(this, nameOrGuid, whatProperty).GetRes;
             if (P == null)
             {
                 WarningException ex = new WarningException(SecurityResources.Format("ERR_Principal_S_Not_Found", new object[] { nameOrGuid }));
