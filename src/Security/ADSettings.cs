@@ -106,11 +106,8 @@ namespace Cobra.Security
         /// <param name="context"> StreamingContext </param>
         protected ADSettings(SerializationInfo info, StreamingContext context)
         {
-            this.DefaultRoot = (String)info.GetString("DefaultRoot");
-            // The one-element array only supplies the GroupInfos[] type for GetValue. Its content
-            // is not used.
-            GroupInfos[] prototype = new GroupInfos[1];
-            this.ConfiguredBaseGroups = (GroupInfos[])(info.GetValue("ConfiguredGroups",prototype.GetType()));
+            this.DefaultRoot = info.GetString("DefaultRoot");
+            this.ConfiguredBaseGroups = (GroupInfos[])(info.GetValue("ConfiguredGroups",typeof(GroupInfos[])));
             this.DefaultUser = (GroupInfos)info.GetValue("DefaultUser", typeof(GroupInfos));
             this.DefaultGroup = (GroupInfos)info.GetValue("DefaultGroup", typeof(GroupInfos));
         }
@@ -133,8 +130,7 @@ namespace Cobra.Security
                 this.ConfiguredBaseGroups[i] = new GroupInfos((ADPrincipal)sec._ConfiguredBaseGroups[i]);
             }
 
-            IGroupsConfigure isec;
-            isec= (IGroupsConfigure)sec;
+            IGroupsConfigure isec = sec;
             // DefaultUser and DefaultGroup stay null when sec has none, and WriteToAPlusSettings
             // then writes no node for them.
             if(isec.DefaultUser!=null)
@@ -227,10 +223,10 @@ namespace Cobra.Security
             ArrayList Configured = new ArrayList();
             foreach(SettingsBridgeNode p in nodes)
             {
-                GroupInfos foo= ReadPrincfromNode(p);
-                if(foo!=null)
+                GroupInfos groupInfo= ReadPrincfromNode(p);
+                if(groupInfo!=null)
                 {
-                    Configured.Add(foo);
+                    Configured.Add(groupInfo);
                 }
             }
 
@@ -364,8 +360,7 @@ namespace Cobra.Security
             sec.DefaultRoot = this.DefaultRoot;
 
             // now search for the configured AD groups
-            IGroupsConfigure isec;
-            isec= (IGroupsConfigure)sec;
+            IGroupsConfigure isec = sec;
             IPrincipal P;
 
             foreach(GroupInfos Gi in ConfiguredBaseGroups ?? new GroupInfos[0])
@@ -479,7 +474,7 @@ namespace Cobra.Security
         public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue("DefaultRoot", DefaultRoot);
-            info.AddValue("FmtVersion", (int)CurrentVersion);
+            info.AddValue("FmtVersion", CurrentVersion);
             info.AddValue("ConfiguredGroups", ConfiguredBaseGroups);
             info.AddValue("DefaultUser", DefaultUser);
             info.AddValue("DefaultGroup", DefaultGroup);
