@@ -62,26 +62,26 @@ namespace Cobra.UsersInfo
 
 	    void BuildNonNullVec(DirectoryEntry localEntry)
 		{
-			ArrayList V = new ArrayList();
+			ArrayList nonNullAttribs = new ArrayList();
 			
-			var localEntry_Properties = new string[localEntry.Properties.PropertyNames.Count];
-			localEntry.Properties.PropertyNames.CopyTo(localEntry_Properties, 0);
+			var propertyNames = new string[localEntry.Properties.PropertyNames.Count];
+			localEntry.Properties.PropertyNames.CopyTo(propertyNames, 0);
 			// The sort is required because the Array.BinarySearch below only works on a sorted
 			// array, and both calls use the same default string comparer. Changing the comparer in
 			// one call without the other makes present attributes look missing.
-			Array.Sort(localEntry_Properties);
-			foreach (var n in localEntry_Properties)
+			Array.Sort(propertyNames);
+			foreach (var propertyName in propertyNames)
 			{
 				try
 				{	
 					// Only the first value of each attribute is kept, so a multi-valued attribute
 					// shows just one entry. An attribute with no values throws here; it is logged
 					// and skipped, and the loop continues.
-					this._UserAttributValues.Add(n, localEntry.Properties[n][0]);
+					this._UserAttributValues.Add(propertyName, localEntry.Properties[propertyName][0]);
 				}
 				catch (Exception ex)
 				{
-					SecurityResources.Log.Warn("Error reading Property " + n, ex);
+					SecurityResources.Log.Warn("Error reading Property " + propertyName, ex);
 				}
 			}
 
@@ -92,17 +92,17 @@ namespace Cobra.UsersInfo
 					// An attribute counts as non-null only if the entry lists it and its first
 					// value is not null. If one attribute throws, it is logged and the rest are
 					// still checked.
-					if ((Array.BinarySearch(localEntry_Properties, userInfoAttributes.Name) >= 0) &&  //Attrib vorhanden!!
+					if ((Array.BinarySearch(propertyNames, userInfoAttributes.Name) >= 0) &&  //Attrib vorhanden!!
 						(localEntry.Properties[userInfoAttributes.Name][0] != null))	//Attrib hat auch einen Wert?!?
-						V.Add(userInfoAttributes);
+						nonNullAttribs.Add(userInfoAttributes);
 				}
 				catch (Exception ex2)
 				{
 					if (SecurityResources.Log.IsWarnEnabled)	SecurityResources.Log.Warn("Error on BuildNonNullVec / ", ex2);
 				}
 			}
-			_attribArrNonNull = new IUserInfoAttrib[V.Count];
-			V.CopyTo(_attribArrNonNull);
+			_attribArrNonNull = new IUserInfoAttrib[nonNullAttribs.Count];
+			nonNullAttribs.CopyTo(_attribArrNonNull);
 		}//BuildNonNullVec
 		
 		// Es werden nur AD Attrbiute gelesen
@@ -164,16 +164,16 @@ namespace Cobra.UsersInfo
 			private IUserInfoAttrib[] attribArr;
 			public UserInfoAttribCollection(IUserInfoAttrib[] attribArr)
 			{
-				ArrayList V = new ArrayList();
+				ArrayList commonAttribs = new ArrayList();
 				// Only attributes with a Common value other than None are kept. Count can
 				// therefore be smaller than the array passed in.
 				foreach (IUserInfoAttrib n in attribArr)
 				{
 					if (n.Common != CommonAttribute.None)
-						V.Add(n);
+						commonAttribs.Add(n);
 				}
-				this.attribArr= new IUserInfoAttrib[V.Count];
-				V.CopyTo(this.attribArr);
+				this.attribArr= new IUserInfoAttrib[commonAttribs.Count];
+				commonAttribs.CopyTo(this.attribArr);
 					
 			}//ctor
 			public System.Collections.IEnumerator GetEnumerator()
@@ -191,7 +191,7 @@ namespace Cobra.UsersInfo
 
 			public IUserInfoAttrib this[int Index]
 			{ 
-				get{ return (IUserInfoAttrib)this.attribArr[Index];}
+				get{ return this.attribArr[Index];}
 			}//this[]
 
 			public int Count{ get{ return this.attribArr.Length;}}
@@ -202,14 +202,14 @@ namespace Cobra.UsersInfo
 			/// </summary>
 			public void SelectCommonAttributes() 
 			{
-				ArrayList V= new ArrayList();
+				ArrayList commonAttribs= new ArrayList();
 				foreach (IUserInfoAttrib n in this.attribArr)
 				{
 					if (n.Common != CommonAttribute.None)
-						V.Add(n);
+						commonAttribs.Add(n);
 				}
-				this.attribArr = new IUserInfoAttrib[V.Count];
-				V.CopyTo(this.attribArr);
+				this.attribArr = new IUserInfoAttrib[commonAttribs.Count];
+				commonAttribs.CopyTo(this.attribArr);
 			}//SelectCommonAttributes
 			public IUserInfoAttrib this[CommonAttribute attrib]
 			{
