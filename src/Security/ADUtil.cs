@@ -162,7 +162,7 @@ namespace Cobra.Security
         /// <returns></returns>
         public static string BuildFindString(object nameOrGuid, PropertyKind whatattribute) 
         {
-            const string ldapanrName		="sAMAccountName";
+            const string ldapAccountName		="sAMAccountName";
             const string ldapObjectGuidName	="objectGUID";
             const string ldapCommonName		="CN";
 
@@ -182,7 +182,7 @@ namespace Cobra.Security
                     return sb.AppendFormat("({0}={1})"	, ldapCommonName		, EscapeFilterValue(nameOrGuid.ToString())).ToString();
                     
                 case PropertyKind.ShortName:
-                    return sb.AppendFormat("({0}={1})"	, ldapanrName			, EscapeFilterValue(nameOrGuid.ToString())).ToString();
+                    return sb.AppendFormat("({0}={1})"	, ldapAccountName			, EscapeFilterValue(nameOrGuid.ToString())).ToString();
 
                 default:
                     throw new ArgumentOutOfRangeException("whatattribute", whatattribute, "only LongName,ShortName,Guid is valid");
